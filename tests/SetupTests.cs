@@ -80,17 +80,17 @@ namespace RidgeSetup.Tests
             var before = Directory.GetDirectories(Path.GetTempPath(), "ridge-setup-*");
             string[] during = null;
             string status = null, goText = null, cancelText = null;
-            bool goEnabled = false, cancelEnabled = false, boxEnabled = false;
+            bool goEnabled = false, cancelEnabled = false;
             var box = Get<Panel>(form, "_box");
             box.EnabledChanged += (s, e) =>
             {
+                // The options are editable again: the run has ended, and its finally block has
+                // not run yet.
                 if (!box.Enabled) return;
-                // The run has ended and its finally block has not run yet.
                 during = Directory.GetDirectories(Path.GetTempPath(), "ridge-setup-*").Except(before).ToArray();
                 status = Get<Label>(form, "_status").Text;
                 goText = go.Text; goEnabled = go.Enabled;
                 cancelText = Get<Button>(form, "_cancel").Text; cancelEnabled = Get<Button>(form, "_cancel").Enabled;
-                boxEnabled = box.Enabled;
                 form.BeginInvoke(new Action(form.Close));
             };
             form.Shown += (s, e) => go.PerformClick();
@@ -99,7 +99,7 @@ namespace RidgeSetup.Tests
             Assert.Equal("ההתקנה נעצרה: אין חיבור לאינטרנט או שהאתר לא זמין.", status);
             Assert.Equal("נסה שוב", goText);
             Assert.Equal("סגירה", cancelText);
-            Assert.True(goEnabled && cancelEnabled && boxEnabled);
+            Assert.True(goEnabled && cancelEnabled);
             Assert.Equal(1, during.Length);
             Assert.False(Directory.Exists(during[0]));
         }
