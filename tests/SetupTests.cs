@@ -18,6 +18,9 @@ namespace RidgeSetup.Tests
     /// </summary>
     public sealed class SetupTests : IDisposable
     {
+        private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
+        private const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\Ridge";
+
         private readonly string _root = Path.Combine(Path.GetTempPath(), "ridge-test-" + Guid.NewGuid().ToString("N"));
         private readonly string _cwd = Environment.CurrentDirectory;
         private readonly string _xdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
@@ -147,26 +150,26 @@ namespace RidgeSetup.Tests
                     Assert.Equal("1.2.3", File.ReadAllText(Path.Combine(versions, "current.txt")));
                     Assert.False(File.Exists(Path.Combine(versions, "next.txt")));
                     Assert.False(Directory.Exists(Path.Combine(versions, "1.0.0")));
-                    using (var run = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
+                    using (var run = Registry.CurrentUser.OpenSubKey(RunKey))
                         Assert.Equal("\"" + Path.Combine(Dest, "Ridge.exe") + "\"", run.GetValue("Ridge"));
-                    using (var entry = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\Ridge"))
+                    using (var entry = Registry.CurrentUser.OpenSubKey(UninstallKey))
                     {
                         Assert.Equal("1.2.3", entry.GetValue("DisplayVersion"));
-                        // Twice 4096 + 2048 + 1024, and the 5 bytes of current.txt: 14341 bytes,
-                        // 14 KB. The two copies of run.log would make it 34.
+                        // (4096 + 2048 + 1024) twice, in the version and in the install folder, and the
+                        // 5 bytes of current.txt: 14341 bytes, 14 KB. The two copies of run.log would make it 34.
                         Assert.Equal(14, entry.GetValue("EstimatedSize"));
                     }
 
                     Call(form, "PlaceFiles", zip, "1.2.3", false, false);
-                    using (var run = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
+                    using (var run = Registry.CurrentUser.OpenSubKey(RunKey))
                         Assert.Null(run.GetValue("Ridge"));
                 }
             }
             finally
             {
-                using (var run = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
+                using (var run = Registry.CurrentUser.CreateSubKey(RunKey))
                     run.DeleteValue("Ridge", false);
-                Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\Ridge", false);
+                Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, false);
             }
         }
     }
