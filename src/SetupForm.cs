@@ -362,13 +362,12 @@ namespace RidgeSetup
             {
                 wc.Headers[HttpRequestHeader.UserAgent] = "RidgeSetup";
                 _bar.Style = ProgressBarStyle.Continuous; _bar.Value = 0;
-                DownloadProgressChangedEventHandler h = (s, e) =>
+                wc.DownloadProgressChanged += (s, e) =>
                 {
                     // The bar moves only when the server reports a total size. Otherwise it stays
                     // at 0.
                     if (e.TotalBytesToReceive > 0) _bar.Value = Math.Min(100, e.ProgressPercentage);
                 };
-                wc.DownloadProgressChanged += h;
                 await wc.DownloadFileTaskAsync(new Uri(url), path);
             }
         }
