@@ -345,13 +345,13 @@ namespace RidgeSetup
             // end.
             var t = Type.GetTypeFromProgID("WScript.Shell");
             var shell = Activator.CreateInstance(t);
-            var l = t.InvokeMember("CreateShortcut", System.Reflection.BindingFlags.InvokeMethod, null, shell, new object[] { lnk });
+            var l = t.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { lnk });
             var lt = l.GetType();
-            lt.InvokeMember("TargetPath", System.Reflection.BindingFlags.SetProperty, null, l, new object[] { target });
-            lt.InvokeMember("WorkingDirectory", System.Reflection.BindingFlags.SetProperty, null, l, new object[] { dir });
-            lt.InvokeMember("IconLocation", System.Reflection.BindingFlags.SetProperty, null, l, new object[] { icon });
-            lt.InvokeMember("Description", System.Reflection.BindingFlags.SetProperty, null, l, new object[] { "Ridge" });
-            lt.InvokeMember("Save", System.Reflection.BindingFlags.InvokeMethod, null, l, null);
+            lt.InvokeMember("TargetPath", BindingFlags.SetProperty, null, l, new object[] { target });
+            lt.InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, l, new object[] { dir });
+            lt.InvokeMember("IconLocation", BindingFlags.SetProperty, null, l, new object[] { icon });
+            lt.InvokeMember("Description", BindingFlags.SetProperty, null, l, new object[] { "Ridge" });
+            lt.InvokeMember("Save", BindingFlags.InvokeMethod, null, l, null);
             Marshal.FinalReleaseComObject(l);
             Marshal.FinalReleaseComObject(shell);
         }
