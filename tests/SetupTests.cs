@@ -80,6 +80,7 @@ namespace RidgeSetup.Tests
         {
             var form = new SetupForm();
             var go = Get<Button>(form, "_go");
+            var cancel = Get<Button>(form, "_cancel");
             var before = Directory.GetDirectories(Path.GetTempPath(), "ridge-setup-*");
             string[] during = null;
             string status = null, goText = null, cancelText = null;
@@ -93,7 +94,7 @@ namespace RidgeSetup.Tests
                 during = Directory.GetDirectories(Path.GetTempPath(), "ridge-setup-*").Except(before).ToArray();
                 status = Get<Label>(form, "_status").Text;
                 goText = go.Text; goEnabled = go.Enabled;
-                cancelText = Get<Button>(form, "_cancel").Text; cancelEnabled = Get<Button>(form, "_cancel").Enabled;
+                cancelText = cancel.Text; cancelEnabled = cancel.Enabled;
                 form.BeginInvoke(new Action(form.Close));
             };
             form.Shown += (s, e) => go.PerformClick();
